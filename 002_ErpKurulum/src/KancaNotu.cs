@@ -50,3 +50,9 @@ public sealed record KaldirmaBaglami(
     UrunProfili Profil,
     Secenekler Secenekler,
     string? EskiBin);
+
+/// <summary>Örnek veri ayarları için bağlam — verinin kopyalanacağı kurulum.</summary>
+public sealed record OrnekBaglami(
+    UrunProfili Profil,
+    Secenekler Secenekler,
+    string Klasor);

@@ -1,44 +1,33 @@
-namespace TcmbKur.Kurulum;
+namespace Erp.Kurulum;
 
 using System.IO.Compression;
-using System.Reflection;
+using System.IO.Enumeration;
 
 /// <summary>Gömülü paketi çıkarır ya da diskteki paketi kopyalar.</summary>
 public static class Paket
 {
-    /// <summary>Derleme anında kurulumun exe'siyle birlikte gömülen app+guncelleyici paketi.</summary>
-    public const string KaynakAdi = "TcmbKur.Kurulum.payload.zip";
-
     /// <summary>Paketin uygulama kısmı.</summary>
     public const string AppKlasoru = "app";
 
     /// <summary>Paketin otomatik güncelleyicisi.</summary>
     public const string GuncelleyiciKlasoru = "updater";
 
-    /// <summary>
-    /// Hedefte zaten varsa üzerine yazılmayan dosyalar.
-    /// </summary>
-    private static readonly string[] KorunanDosyalar =
-    [
-        "appsettings.Production.json",
-        "listen-url.txt",
-    ];
-
-    /// <summary>İçindeki dosyaları korunan klasörler.</summary>
-    private static readonly string[] KorunanKlasorler = ["App_Data", "keys", "logs"];
-
-    /// <summary>Verilen göreli yol kurulumda korunacak dosyalardan biri mi?</summary>
-    public static bool Korunur(string goreliYol)
+    /// <summary>Verilen göreli yol kurulumda korunacak dosyalardan biri mi?
+    /// Profilin korunan dosya ve klasörleri; <see cref="UrunProfili.YerelJsonKorunur"/> ise
+    /// uygulama kökündeki <c>appsettings.*.json</c> dosyaları da.</summary>
+    public static bool Korunur(UrunProfili p, string goreliYol)
     {
         if (string.IsNullOrWhiteSpace(goreliYol)) { return false; }
         // Backslashes are normalized and the leading slash is dropped, so zip names and
         // disk-relative paths compare the same way.
         string normal = goreliYol.Replace('\\', '/').TrimStart('/');
-        foreach (string dosya in KorunanDosyalar)
+        if (p.YerelJsonKorunur && !normal.Contains('/')
+            && FileSystemName.MatchesSimpleExpression("appsettings.*.json", normal)) { return true; }
+        foreach (string dosya in p.KorunanDosyalar)
         {
             if (normal.Equals(dosya, StringComparison.OrdinalIgnoreCase)) { return true; }
         }
-        foreach (string klasor in KorunanKlasorler)
+        foreach (string klasor in p.KorunanKlasorler)
         {
             // The trailing slash means only files inside the folder match. A file named "keys" or
             // a folder "keysX" is not protected.
@@ -72,12 +61,12 @@ public static class Paket
     }
 
     /// <summary>Gömülü paketi akış olarak açar; gömülü paket yoksa null döner.</summary>
-    public static Stream? GomuluAc() => Assembly.GetExecutingAssembly().GetManifestResourceStream(KaynakAdi);
+    public static Stream? GomuluAc(UrunProfili p) => p.PaketDerlemesi?.GetManifestResourceStream(p.PaketKaynakAdiEtkin);
 
     /// <summary>Aynı klasörde uygulamanın exe'sini içeren bir app klasörü varsa bu klasörü kaynak olarak verir.</summary>
-    public static string? DiskKaynagi(string exeKlasoru)
+    public static string? DiskKaynagi(UrunProfili p, string exeKlasoru)
     {
-        return File.Exists(Path.Combine(exeKlasoru, AppKlasoru, "TcmbKur.App.exe")) ? exeKlasoru : null;
+        return File.Exists(Path.Combine(exeKlasoru, AppKlasoru, p.UygulamaExe)) ? exeKlasoru : null;
     }
 
     /// <summary>Hedef köklerle anahtarlanan hedef tanımı.</summary>

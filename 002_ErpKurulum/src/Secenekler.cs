@@ -1,8 +1,7 @@
-namespace TcmbKur.Kurulum;
+namespace Erp.Kurulum;
 
 using System.Globalization;
-
-using TcmbKur.App.Setup;
+using System.Text;
 
 /// <summary>
 /// Kurulum yardımcısına verilen komut satırı seçenekleri.
@@ -20,40 +19,51 @@ public sealed record Secenekler(
     bool Yardim,
     string? Hata)
 {
-    public const string VarsayilanKlasor = @"C:\ERP\TcmbKur";
-    public const string VarsayilanServis = "ERP TcmbKur";
-    public const int VarsayilanPort = 5230;
-    public const string VarsayilanSaat = "03:20";
-
     /// <summary>Klasör komut satırından geldi mi? Gelmediyse, eski kurulumun klasörü SONRA ele alınır.</summary>
     public bool KlasorVerildi { get; init; }
 
-    /// <summary>
-    /// Kim erişebilsin? Gelmediyse, eski kurulumun bağı SONRA ele alınır.
-    /// <para>
-    /// Buradaki null "kullanıcı seçmedi" demektir, "hiç göstermiyorum" DEĞİL — yardımcı,
-    /// seçmediyse mevcut kurulumun KAPSAMINI korur.
-    /// </para>
-    /// </summary>
-    public ErisimTuru? Erisim { get; init; }
+    /// <summary>Port komut satırından geldi mi? Gelmediyse güncellemede servisin portu korunur.</summary>
+    public bool PortVerildi { get; init; }
 
-    public static Secenekler Varsayilan { get; } = new(
-        Klasor: VarsayilanKlasor,
-        ServisAdi: VarsayilanServis,
-        BaslangicPortu: VarsayilanPort,
-        GuncellemeSaati: VarsayilanSaat,
+    /// <summary>Kurulum yerine kaldırma istendi mi (<c>--kaldir</c>).</summary>
+    public bool Kaldir { get; init; }
+
+    /// <summary>Profilin ek seçeneklerine verilen değerler, seçeneğin <see cref="EkSecenek.Ad"/>ı ile.</summary>
+    public IReadOnlyDictionary<string, string> EkDegerler { get; init; } =
+        new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Yerleşik seçeneklerin tüm yazılışları.</summary>
+    private static readonly string[] YerlesikAdlar =
+    [
+        "--klasor", "--hedef", "-k", "--servis", "-s", "-p", "--port", "--guncelleme-saati",
+        "--sessiz", "-q", "--tarayici-yok", "--guncelleyici-yok", "--kaldir",
+        "--yardim", "-h", "/h", "-?", "/?",
+    ];
+
+    /// <summary>Bu yazılış yerleşik bir seçenek mi? Büyük/küçük harf duyarsız.</summary>
+    public static bool YerlesikMi(string ad) => YerlesikAdlar.Contains(ad, StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Ek seçeneğin değeri; verilmediyse null.</summary>
+    public string? EkDeger(string ad) => EkDegerler.TryGetValue(ad, out var deger) ? deger : null;
+
+    public static Secenekler Varsayilan(UrunProfili p) => new(
+        Klasor: p.VarsayilanKlasor,
+        ServisAdi: p.VarsayilanServis,
+        BaslangicPortu: p.VarsayilanPort,
+        GuncellemeSaati: p.GuncellemeSaati,
         Sessiz: false,
         TarayiciYok: false,
         GuncelleyiciYok: false,
         Yardim: false,
         Hata: null);
 
-    public static Secenekler Coz(string[] args)
+    public static Secenekler Coz(string[] args, UrunProfili p)
     {
         // Parsing starts from the defaults, so any option not given keeps its default value;
-        // KlasorVerildi and Erisim stay false and null, which lets an existing installation's
-        // folder and scope be kept later.
-        var sonuc = Varsayilan;
+        // KlasorVerildi and PortVerildi stay false, which lets an existing installation's
+        // folder and port be kept later.
+        var sonuc = Varsayilan(p);
+        var ekDegerler = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         for (var i = 0; i < args.Length; i++)
         {
@@ -91,15 +101,7 @@ public sealed record Secenekler(
                     // 1-65535 give the same message.
                     if (!int.TryParse(Sonraki(), out var port) || port is < 1 or > 65535)
                         return sonuc with { Hata = $"{arg} için 1-65535 arasında bir port bekleniyor." };
-                    sonuc = sonuc with { BaslangicPortu = port };
-                    break;
-                case "--erisim" or "-e":
-                    // TurCoz returns null for an unknown or missing value, which is reported as an
-                    // error instead of being read as "not chosen".
-                    var tur = ErisimKapsami.TurCoz(Sonraki());
-                    if (tur is null)
-                        return sonuc with { Hata = $"{arg} için “ag” ya da “sunucu” bekleniyor." };
-                    sonuc = sonuc with { Erisim = tur };
+                    sonuc = sonuc with { BaslangicPortu = port, PortVerildi = true };
                     break;
                 case "--guncelleme-saati":
                     var saat = Sonraki();
@@ -117,6 +119,9 @@ public sealed record Secenekler(
                 case "--guncelleyici-yok":
                     sonuc = sonuc with { GuncelleyiciYok = true };
                     break;
+                case "--kaldir":
+                    sonuc = sonuc with { Kaldir = true };
+                    break;
                 // Help is only a flag here; later arguments are still parsed, and an unknown one
                 // can still set Hata.
                 case "--yardim" or "-h" or "/h" or "-?" or "/?":
@@ -125,11 +130,24 @@ public sealed record Secenekler(
                 default:
                     // Any unknown argument, including a bare path without --klasor, ends parsing
                     // with an error.
-                    return sonuc with { Hata = "Bilinmeyen seçenek: " + arg };
+                    var ek = p.EkSecenekler.FirstOrDefault(x => x.Eslesir(arg));
+                    if (ek is null)
+                        return sonuc with { Hata = "Bilinmeyen seçenek: " + arg };
+                    var deger = "";
+                    if (ek.DegerAlir)
+                    {
+                        deger = Sonraki();
+                        if (string.IsNullOrWhiteSpace(deger))
+                            return sonuc with { Hata = $"{arg} için {ek.DegerAdi} bekleniyor." };
+                        if (ek.Dogrula?.Invoke(deger) is { } mesaj)
+                            return sonuc with { Hata = $"{arg}: {mesaj}" };
+                    }
+                    ekDegerler[ek.Ad] = deger;
+                    break;
             }
         }
 
-        return sonuc;
+        return sonuc with { EkDegerler = ekDegerler };
     }
 
     /// <summary>"SS:DD" — iki haneli saat ve dakika.</summary>
@@ -137,26 +155,36 @@ public sealed record Secenekler(
         deger is not null && TimeOnly.TryParseExact(deger, "HH:mm",
             CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
 
-    public const string YardimMetni = """
-        TCMB Kur — Kurulum
+    /// <summary>Yardım metni: varsayılanlar, ek seçenekler ve not profilden gelir.</summary>
+    public static string YardimMetni(UrunProfili p)
+    {
+        var ekler = new StringBuilder();
+        foreach (var ek in p.EkSecenekler)
+        {
+            var satirlar = ek.Aciklama.Split('\n');
+            var baslik = ek.DegerAlir ? $"{ek.Ad} {ek.DegerAdi}" : ek.Ad;
+            ekler.Append("\n  ").Append(baslik.PadRight(22)).Append(' ').Append(satirlar[0].TrimEnd());
+            foreach (var satir in satirlar.Skip(1))
+                ekler.Append('\n').Append(' ', 25).Append(satir.Trim());
+        }
+        return $"""
+            {p.UrunAdi} — Kurulum
 
-        Kullanım: TcmbKurKurulum.exe [seçenekler]
-        Hiçbir seçenek vermeden çift tıklamak normal kurulum yoludur.
+            Kullanım: {p.KurulumExeAdi}.exe [seçenekler]
+            Hiçbir seçenek vermeden çift tıklamak normal kurulum yoludur.
 
-          --klasor <yol>         Kurulum klasörü            (varsayılan: mevcut kurulum;
-                                                            yoksa C:\ERP\TcmbKur)
-          --servis <ad>          Windows servis adı         (varsayılan: ERP TcmbKur)
-          --port <n>             İlk denenecek port         (varsayılan: 5230)
-          --erisim ag|sunucu     Panele kim erişebilir      (varsayılan: mevcut kurulumun
-                                 ag      = yerel ağdaki makineler de       kapsamı korunur;
-                                 sunucu  = yalnız bu sunucu                yoksa sunucu)
-          --guncelleme-saati SS:DD  Günlük güncelleme saati (varsayılan: 03:20)
-          --sessiz               Soru sorma (gözetimsiz kurulum)
-          --tarayici-yok         Bitince tarayıcıyı açma
-          --guncelleyici-yok     Otomatik güncellemeyi kurma (ÖNERİLMEZ)
-          --yardim               Bu metni göster
+              --klasor <yol>         Kurulum klasörü            (varsayılan: mevcut kurulum;
+                                                                yoksa {p.VarsayilanKlasor})
+              --servis <ad>          Windows servis adı         (varsayılan: {p.VarsayilanServis})
+              --port <n>             İlk denenecek port         (varsayılan: {p.VarsayilanPort}){ekler}
+              --guncelleme-saati SS:DD  Günlük güncelleme saati (varsayılan: {p.GuncellemeSaati})
+              --sessiz               Soru sorma (gözetimsiz kurulum)
+              --tarayici-yok         Bitince tarayıcıyı açma
+              --guncelleyici-yok     Otomatik güncellemeyi kurma (ÖNERİLMEZ)
+              --kaldir               Kurulumu kaldır (program dosyaları ve veriler yerinde kalır)
+              --yardim               Bu metni göster
 
-        Kurulum SQL Server'a ve Logo veritabanına DOKUNMAZ. Bağlantı bilgileri kurulumdan
-        sonra tarayıcıda açılan ekranda sorulur.
-        """;
+            {p.YardimNotu}
+            """;
+    }
 }

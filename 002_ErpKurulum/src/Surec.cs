@@ -12,6 +12,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
 
 /// <summary>Süreçlerin çalıştırıldığı tam yolu Win32 üzerinden okur ve
 /// bir sürecin hedef klasörlerden başlatılıp başlatılmadığını denetler.</summary>
@@ -108,6 +109,101 @@ public sealed class WindowsSurecYoneticisi : ISurecYoneticisi
         }
         return sonlandirilan;
     }
+}
+
+/// <summary>
+/// Servis yöneticisinin Windows uyarlayıcısı: her şey sc.exe ile (query, qc, GetKeyName, stop,
+/// config/create, description, failure, start, delete).
+/// </summary>
+public sealed partial class ScServisYoneticisi : IServisYoneticisi
+{
+    public static ScServisYoneticisi Ornek { get; } = new ScServisYoneticisi();
+
+    private const int ServisYok = 1060;       // ERROR_SERVICE_DOES_NOT_EXIST
+    private const int ZatenCalisiyor = 1056;  // ERROR_SERVICE_ALREADY_RUNNING
+
+    private static Komut.Sonuc Sc(params string[] argv) => Komut.Calistir(Komut.Sistem("sc.exe"), argv);
+
+    /// <summary>
+    /// Windows hata numarası: sc.exe'nin <c>FAILED nnnn</c> satırından, yoksa çıkış kodundan.
+    /// </summary>
+    private static int HataNo(Komut.Sonuc r)
+    {
+        // Exit codes above 255 do not survive outside Windows, so the printed number wins.
+        var eslesme = HataDeseni().Match(r.Cikti + "\n" + r.Hata);
+        return eslesme.Success ? int.Parse(eslesme.Groups[1].Value) : r.Kod;
+    }
+
+    public bool Var(string ad) => HataNo(Sc("query", ad)) != ServisYok;
+
+    public string? GorunenAddanAnahtar(string gorunenAd)
+    {
+        var r = Sc("GetKeyName", gorunenAd);
+        var eslesme = AnahtarDeseni().Match(r.Cikti);
+        return r.Ok && eslesme.Success ? eslesme.Groups[1].Value.Trim() : null;
+    }
+
+    public string? BinYolu(string ad)
+    {
+        var r = Sc("qc", ad);
+        var eslesme = BinDeseni().Match(r.Cikti);
+        return r.Ok && eslesme.Success ? eslesme.Groups[1].Value.Trim() : null;
+    }
+
+    public bool Calisiyor(string ad)
+    {
+        var r = Sc("query", ad);
+        return r.Ok && CalisiyorDeseni().IsMatch(r.Cikti);
+    }
+
+    /// <summary>Servisi durdurur ve durana kadar en çok 30 sn bekler.</summary>
+    public void Durdur(string ad)
+    {
+        Sc("stop", ad);
+        var sinir = DateTime.UtcNow.AddSeconds(30);
+        while (DateTime.UtcNow < sinir && Calisiyor(ad))
+            Thread.Sleep(500);
+    }
+
+    public void KurVeyaGuncelle(string ad, string bin, string gorunenAd, string aciklama)
+    {
+        // An existing service keeps its display name; only its command line is rewritten.
+        Dogrula(Var(ad)
+            ? Sc("config", ad, "binPath=", bin, "start=", "auto")
+            : Sc("create", ad, "binPath=", bin, "start=", "auto", "DisplayName=", gorunenAd),
+            $"{ad} kurulamadı");
+        Sc("description", ad, aciklama);
+        // Her çökmeden sonra yeniden başlat: 5 sn, 15 sn, 60 sn — sonra günlük sıfırlama.
+        Sc("failure", ad, "reset=", "86400", "actions=", "restart/5000/restart/15000/restart/60000");
+    }
+
+    public void Baslat(string ad)
+    {
+        var r = Sc("start", ad);
+        // 1056 = zaten çalışıyor; onu hayır saymıyoruz.
+        if (!r.Ok && HataNo(r) != ZatenCalisiyor)
+            Dogrula(r, $"{ad} başlatılamadı");
+    }
+
+    public void Sil(string ad) => Dogrula(Sc("delete", ad), $"{ad} silinemedi");
+
+    private static void Dogrula(Komut.Sonuc r, string ne)
+    {
+        if (!r.Ok)
+            throw new InvalidOperationException($"{ne} (sc.exe {HataNo(r)}): {r.Ozet}");
+    }
+
+    [GeneratedRegex(@"FAILED\s+(\d+)", RegexOptions.IgnoreCase)]
+    private static partial Regex HataDeseni();
+
+    [GeneratedRegex(@"STATE\s*:\s*\d+\s+RUNNING", RegexOptions.IgnoreCase)]
+    private static partial Regex CalisiyorDeseni();
+
+    [GeneratedRegex(@"BINARY_PATH_NAME\s*:\s*(.+)", RegexOptions.IgnoreCase)]
+    private static partial Regex BinDeseni();
+
+    [GeneratedRegex(@"Name\s*=\s*(.+)", RegexOptions.IgnoreCase)]
+    private static partial Regex AnahtarDeseni();
 }
 
 /// <summary>

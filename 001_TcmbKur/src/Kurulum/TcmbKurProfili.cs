@@ -85,7 +85,7 @@ public static class TcmbKurProfili
 
             PaketDenetimi = LisansAnahtarlariBosMu,
 
-            Guncelleyici = GuncelleyiciTuru.Servis,
+            Guncelleyici = GuncelleyiciTuru.PaketBolumu,
             GuncellemeSaati = VarsayilanSaat,
             UygulayiciExe = TcmbKur.App.Guncelleme.GuncelleyiciSabitleri.UygulayiciExe,
 

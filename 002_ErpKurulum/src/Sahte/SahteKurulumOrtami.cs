@@ -4,8 +4,8 @@ namespace Erp.Kurulum.Sahte;
 public sealed class SahteKurulumOrtami(UrunProfili profil) : IDisposable
 {
     public UrunProfili Profil { get; } = profil;
-    public string Kok { get; }
-    public SahteScm Scm { get; set; }
+    public string Kok { get; } = Directory.CreateTempSubdirectory("erp-kurulum-").FullName;
+    public SahteScm Scm { get; set; } = new();
     public SahteSurecler Surecler { get; } = new();
     public SahteGorevler Gorevler { get; } = new();
     public StringWriter Cikti { get; } = new();
