@@ -128,8 +128,8 @@ public sealed record Secenekler(
                     sonuc = sonuc with { Yardim = true };
                     break;
                 default:
-                    // Any unknown argument, including a bare path without --klasor, ends parsing
-                    // with an error.
+                    // The profile's extra options are matched here; any other argument, including a
+                    // bare path without --klasor, ends parsing with an error.
                     var ek = p.EkSecenekler.FirstOrDefault(x => x.Eslesir(arg));
                     if (ek is null)
                         return sonuc with { Hata = "Bilinmeyen seçenek: " + arg };
