@@ -321,10 +321,11 @@ public static partial class KurulumAraci
                        "Kurulum durduruldu; doğru paketi edinin.";
             if (p.BosOlmasiGerekenBaglantilar.Count > 0)
             {
+                var ayarlar = Oku("appsettings.json");
                 try
                 {
                     foreach (var ad in p.BosOlmasiGerekenBaglantilar)
-                        if (!string.IsNullOrWhiteSpace(Baglanti(Oku("appsettings.json"), ad)))
+                        if (!string.IsNullOrWhiteSpace(Baglanti(ayarlar, ad)))
                             return $"Paketteki appsettings.json ConnectionStrings:{ad} BOŞ DEĞİL — paket bağlantı sırrı taşıyor. " +
                                    "Kurulum durduruldu; doğru paketi edinin.";
                 }
