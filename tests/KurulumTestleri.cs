@@ -181,4 +181,18 @@ public class KurulumTestleri
         Assert.Contains("Boş port bulunamadı (5230-5299)", dolu.Metin);
         Assert.Empty(dolu.Scm.Cagrilar);
     }
+
+    [Fact]
+    public void Icacls_basarisizsa_klasor_sertlestirilmis_sayilmaz()
+    {
+        // The real Komut.AclSertlestir runs stubs/icacls.exe, which fails on a missing folder.
+        var kok = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(kok, "stubs", "icacls.exe"))) kok = Path.GetDirectoryName(kok)!;
+        var stubs = Path.Combine(kok, "stubs");
+        var yol = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!yol.Split(':').Contains(stubs)) Environment.SetEnvironmentVariable("PATH", stubs + ":" + yol);
+
+        var hata = Assert.Throws<InvalidOperationException>(() => Komut.AclSertlestir(Path.Combine(kok, "yok-klasor")));
+        Assert.Contains("icacls.exe 2", hata.Message);
+    }
 }

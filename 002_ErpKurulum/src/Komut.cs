@@ -62,10 +62,15 @@ public static class Komut
         => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), ad);
 
     /// <summary>Bir klasörün izinlerini <b>devralmayı keserek</b>
-    /// sertleştirir: yalnız yöneticiler ve sistem tam yetki alır.</summary>
+    /// sertleştirir: yalnız yöneticiler ve sistem tam yetki alır.
+    /// icacls başarısız olursa hata fırlatır.</summary>
     public static void AclSertlestir(string klasor)
-        => Calistir(Sistem("icacls.exe"), klasor,
+    {
+        var r = Calistir(Sistem("icacls.exe"), klasor,
             "/inheritance:r",
             "/grant", "*S-1-5-32-544:(OI)(CI)F",   // Yöneticiler
             "/grant", "*S-1-5-18:(OI)(CI)F");      // SYSTEM
+        if (!r.Ok)
+            throw new InvalidOperationException($"{klasor} izinleri sertleştirilemedi (icacls.exe {r.Kod}): {r.Ozet}");
+    }
 }

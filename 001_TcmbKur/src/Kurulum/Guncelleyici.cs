@@ -57,10 +57,14 @@ public static class Guncelleyici
     public static void KlasorHazirla(string klasor)
     {
         Directory.CreateDirectory(klasor);
-        // The exit code is ignored, so a failed icacls call leaves the folder with inherited
-        // permissions and no error. S-1-5-32-544 is Administrators and S-1-5-18 is SYSTEM;
-        // (OI)(CI) carries the grant to files and subfolders.
-        _ = Komut.Calistir(Komut.Sistem("icacls.exe"), klasor, "/inheritance:r", "/grant", "*S-1-5-32-544:(OI)(CI)F", "/grant", "*S-1-5-18:(OI)(CI)F");
+        // A failed icacls call would leave the folder with inherited permissions, so it throws.
+        // S-1-5-32-544 is Administrators and S-1-5-18 is SYSTEM; (OI)(CI) carries the grant to
+        // files and subfolders.
+        Komut.Sonuc acl = Komut.Calistir(Komut.Sistem("icacls.exe"), klasor, "/inheritance:r", "/grant", "*S-1-5-32-544:(OI)(CI)F", "/grant", "*S-1-5-18:(OI)(CI)F");
+        if (!acl.Ok)
+        {
+            throw new InvalidOperationException($"{klasor} izinleri sertleştirilemedi (icacls.exe {acl.Kod}): {acl.Ozet}");
+        }
     }
 
     public static string? AyarlariYaz(string klasor, string hedefKlasor, string servisAdi)
