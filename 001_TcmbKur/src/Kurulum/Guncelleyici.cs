@@ -57,14 +57,9 @@ public static class Guncelleyici
     public static void KlasorHazirla(string klasor)
     {
         Directory.CreateDirectory(klasor);
-        // A failed icacls call would leave the folder with inherited permissions, so it throws.
-        // S-1-5-32-544 is Administrators and S-1-5-18 is SYSTEM; (OI)(CI) carries the grant to
-        // files and subfolders.
-        Komut.Sonuc acl = Komut.Calistir(Komut.Sistem("icacls.exe"), klasor, "/inheritance:r", "/grant", "*S-1-5-32-544:(OI)(CI)F", "/grant", "*S-1-5-18:(OI)(CI)F");
-        if (!acl.Ok)
-        {
-            throw new InvalidOperationException($"{klasor} izinleri sertleştirilemedi (icacls.exe {acl.Kod}): {acl.Ozet}");
-        }
+        // The framework's hardening throws when icacls fails, so the folder is never left with
+        // inherited permissions and no error.
+        Erp.Kurulum.Komut.AclSertlestir(klasor);
     }
 
     public static string? AyarlariYaz(string klasor, string hedefKlasor, string servisAdi)

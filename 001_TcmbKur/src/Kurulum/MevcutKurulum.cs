@@ -131,8 +131,7 @@ public static partial class MevcutKurulum
             // The folder must exist before icacls runs so the restricted ACL can be applied to it.
             Directory.CreateDirectory(KayitKlasoru);
             // Kayıt klasörüne yalnızca yöneticiler ve SYSTEM erişebilir.
-            var acl = Komut.Calistir(Komut.Sistem("icacls.exe"), [KayitKlasoru, "/inheritance:r", "/grant", "*S-1-5-32-544:(OI)(CI)F", "/grant", "*S-1-5-18:(OI)(CI)F"]);
-            if (!acl.Ok) return $"{KayitKlasoru} izinleri sertleştirilemedi (icacls.exe {acl.Kod}): {acl.Ozet}";
+            Erp.Kurulum.Komut.AclSertlestir(KayitKlasoru);
             // Guncelleme uses the round-trip "o" format, which keeps the offset.
             var kayit = new JsonObject
             {
