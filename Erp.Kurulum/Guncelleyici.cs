@@ -45,7 +45,7 @@ public static class Guncelleyici
     {
         var ayar = Path.Combine(klasor, p.GuncelleyiciAyarDosyasi);
         JsonObject? mevcut = null;
-        string? adanan = null;
+        string? yedek = null;
         if (File.Exists(ayar))
         {
             try
@@ -63,8 +63,8 @@ public static class Guncelleyici
             }
             if (mevcut is null)
             {
-                adanan = $"{ayar}.bozuk-{DateTime.Now:yyyyMMdd-HHmmss}";
-                File.Copy(ayar, adanan, overwrite: true);
+                yedek = $"{ayar}.bozuk-{DateTime.Now:yyyyMMdd-HHmmss}";
+                File.Copy(ayar, yedek, overwrite: true);
             }
         }
 
@@ -83,7 +83,7 @@ public static class Guncelleyici
         var gecici = ayar + ".yeni";
         File.WriteAllText(gecici, mevcut.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
         File.Move(gecici, ayar, overwrite: true);
-        return adanan;
+        return yedek;
     }
 
     /// <summary>

@@ -134,7 +134,7 @@ public sealed record UrunProfili
     public string GuncellemeSaati { get; init; } = "03:30";
 
     /// <summary>
-    /// Yalnız <see cref="GuncelleyiciTuru.YardimciUygulama"/> için: güncellemeyi uygulayan çalıştırılabilir dosyanın adı.
+    /// Yalnız <see cref="GuncelleyiciTuru.PaketBolumu"/> için: güncellemeyi uygulayan çalıştırılabilir dosyanın adı.
     /// </summary>
     public string UygulayiciExe { get; init; } = "Erp.Update.Applier.exe";
 

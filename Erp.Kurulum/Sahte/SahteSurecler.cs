@@ -6,7 +6,7 @@ public sealed class SahteSurecler : ISurecYoneticisi
     /// Each stop request keeps the folder list copied at call time, so later changes to the
     /// caller's sequence do not alter it.
     /// </summary>
-    public List<(string name, string[] orders)> Cagrilar { get; } = [];
+    public List<(string SurecAdi, string[] Klasorler)> Cagrilar { get; } = [];
     public int Sonlandir(string surecAdi, IEnumerable<string> klasorler)
     {
         Cagrilar.Add((surecAdi, klasorler.ToArray()));
@@ -16,7 +16,7 @@ public sealed class SahteSurecler : ISurecYoneticisi
     /// True if any recorded stop for this process name would have matched the given exe path.
     /// </summary>
     public bool Hedeflendi(string surecAdi, string exeYolu) =>
-        Cagrilar.Any(c => c.name == surecAdi && SurecSecici.HedefMi(exeYolu, c.orders));
+        Cagrilar.Any(c => c.SurecAdi == surecAdi && SurecSecici.HedefMi(exeYolu, c.Klasorler));
 }
 
 public sealed class SahteGorevler : IGorevZamanlayici

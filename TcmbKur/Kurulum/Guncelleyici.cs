@@ -93,15 +93,15 @@ public static class Guncelleyici
 
         // Only the three applier keys are overwritten; any other settings already in the file are
         // kept.
-        JsonObject? uyguyl = ayarlar["Uygulayici"] as JsonObject;
-        if (uyguyl is null)
+        JsonObject? uygulayici = ayarlar["Uygulayici"] as JsonObject;
+        if (uygulayici is null)
         {
-            uyguyl = [];
-            ayarlar["Uygulayici"] = uyguyl;
+            uygulayici = [];
+            ayarlar["Uygulayici"] = uygulayici;
         }
-        uyguyl["HedefKlasor"] = hedefKlasor;
-        uyguyl["ServisAdi"] = servisAdi;
-        uyguyl["UygulamaExe"] = UygulamaExe;
+        uygulayici["HedefKlasor"] = hedefKlasor;
+        uygulayici["ServisAdi"] = servisAdi;
+        uygulayici["UygulamaExe"] = UygulamaExe;
 
         string gecici = yol + ".yeni";
         // Writing to a side file and then moving it over the target means a crash mid-write leaves

@@ -106,7 +106,7 @@ public static class TcmbKurProfili
                 },
             ],
 
-            DinlemeKonagi = konakBagi => KonakSec(konakBagi),
+            DinlemeKonagi = baglam => KonakSec(baglam),
 
             // Duvar kuralı dinleme adresi ayarlandıktan sonra uygulanır.
             DinlemeAyarlandi = sonuc => DuvarUygula(duvar, sonuc),
@@ -115,7 +115,7 @@ public static class TcmbKurProfili
             Kaldirildi = kaldirma => DuvarKaldir(duvar, kaldirma),
 
             // Yerel ağ kapsamında ağdan erişim adresleri.
-            BasariSatirlari = bagi => AgSatirlari(bagi, agAdresleri),
+            BasariSatirlari = baglam => AgSatirlari(baglam, agAdresleri),
         };
     }
 

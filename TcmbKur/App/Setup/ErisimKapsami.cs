@@ -22,8 +22,8 @@ public static class ErisimKapsami
     /// <summary>URL'nin konak kısmı; köşeli parantezli IPv6 konak parantezsiz döner.</summary>
     public static string Konak(string url)
     {
-        var duyuru = url.IndexOf("://", StringComparison.Ordinal);
-        var govde = duyuru < 0 ? url : url[(duyuru + 3)..];
+        var semaAyiraci = url.IndexOf("://", StringComparison.Ordinal);
+        var govde = semaAyiraci < 0 ? url : url[(semaAyiraci + 3)..];
         var dilim = govde.IndexOf('/');
         if (dilim >= 0)
         {
@@ -38,8 +38,8 @@ public static class ErisimKapsami
             return kapanan > 0 ? govde[1..kapanan] : govde.Trim('[', ']');
         }
 
-        var iki = govde.LastIndexOf(':');
-        return iki > 0 ? govde[..iki] : govde;
+        var ikiNokta = govde.LastIndexOf(':');
+        return ikiNokta > 0 ? govde[..ikiNokta] : govde;
     }
 
     /// <summary>"Tüm arayüzleri dinle" anlamındaki konaklar (<c>+</c>, <c>*</c>, <c>0.0.0.0</c>, <c>::</c>).</summary>
@@ -63,8 +63,8 @@ public static class ErisimKapsami
             return VarsayilanPort;
         }
 
-        var duyuru = ilk.IndexOf("://", StringComparison.Ordinal);
-        var govde = duyuru < 0 ? ilk : ilk[(duyuru + 3)..];
+        var semaAyiraci = ilk.IndexOf("://", StringComparison.Ordinal);
+        var govde = semaAyiraci < 0 ? ilk : ilk[(semaAyiraci + 3)..];
         var dilim = govde.IndexOf('/');
         if (dilim >= 0)
         {
@@ -72,11 +72,11 @@ public static class ErisimKapsami
         }
 
         var kapanan = govde.LastIndexOf(']');   // IPv6 konağın sonu
-        var iki = govde.LastIndexOf(':');       // port ayırıcı
+        var ikiNokta = govde.LastIndexOf(':');  // port ayırıcı
         // NumberStyles.None rejects signs and spaces, and out-of-range values also fall through to
         // the scheme default.
-        if (iki > kapanan && iki >= 0
-            && int.TryParse(govde[(iki + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out var p)
+        if (ikiNokta > kapanan && ikiNokta >= 0
+            && int.TryParse(govde[(ikiNokta + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out var p)
             && GecerliPort(p))
         {
             return p;
@@ -150,24 +150,24 @@ public static class ErisimKapsami
             return Url(ErisimTuru.YalnizSunucu, VarsayilanPort);
         }
 
-        var yol = ilk.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? "https" : "http";
+        var sema = ilk.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? "https" : "http";
         var konak = Konak(ilk);
-        var ag = JokerKonak(konak) ? "127.0.0.1" : konak.Contains(':') ? $"[{konak}]" : konak;
-        return string.Create(CultureInfo.InvariantCulture, $"{yol}://{ag}:{Port(urls)}");
+        var yoklamaKonagi = JokerKonak(konak) ? "127.0.0.1" : konak.Contains(':') ? $"[{konak}]" : konak;
+        return string.Create(CultureInfo.InvariantCulture, $"{sema}://{yoklamaKonagi}:{Port(urls)}");
     }
 
     /// <summary>Komut satırındaki <c>--urls=</c> değeri; çevreleyen tırnaklar atılır.
     /// Bayrak yoksa ya da değer boşsa <c>null</c>.</summary>
     public static string? UrlsCoz(string binYolu)
     {
-        var (bayrak, deger) = UrlsAralik(binYolu);
+        var (bayrak, degerSonu) = UrlsAralik(binYolu);
         if (bayrak < 0)
         {
             return null;
         }
 
         // Takes the text between the end of the flag and the end of the value span.
-        var listesi = binYolu.Substring(bayrak + UrlsBayragi.Length, deger - (bayrak + UrlsBayragi.Length)).Trim();
+        var listesi = binYolu.Substring(bayrak + UrlsBayragi.Length, degerSonu - (bayrak + UrlsBayragi.Length)).Trim();
         if (listesi.Length >= 2 && listesi[0] == '"' && listesi[^1] == '"')
         {
             listesi = listesi[1..^1].Trim();
@@ -191,53 +191,53 @@ public static class ErisimKapsami
         // Quoting keeps a value that contains spaces as one argument, which UrlsAralik then reads
         // back whole.
         var deger = UrlsBayragi + (yeni.Any(char.IsWhiteSpace) ? $"\"{yeni}\"" : yeni);
-        var (bayrak, deger2) = UrlsAralik(taban);
+        var (bayrak, degerSonu) = UrlsAralik(taban);
         if (bayrak < 0)
         {
             return taban.Length == 0 ? deger : taban + " " + deger;
         }
 
-        return taban[..bayrak] + deger + taban[deger2..];
+        return taban[..bayrak] + deger + taban[degerSonu..];
     }
 
     /// <summary>Tırnak dışındaki ilk <c>--urls=</c> bayrağının başlangıcı ve değerin bitişi;
     /// bayrak yoksa <c>(-1, -1)</c>.</summary>
-    private static (int Bayrak, int Deger) UrlsAralik(string metin)
+    private static (int Bayrak, int DegerSonu) UrlsAralik(string metin)
     {
-        var metin2 = metin ?? "";
-        var tırnakIcinde = false;
-        for (var i = 0; i < metin2.Length; i++)
+        metin ??= "";
+        var tirnakIcinde = false;
+        for (var i = 0; i < metin.Length; i++)
         {
-            if (metin2[i] == '"')
+            if (metin[i] == '"')
             {
-                tırnakIcinde = !tırnakIcinde;
+                tirnakIcinde = !tirnakIcinde;
                 continue;
             }
 
             // A `--urls=` inside a quoted span, such as a quoted path, is ignored because the
             // quote toggle is on. Matching ignores case.
-            if (tırnakIcinde || !metin2.AsSpan(i).StartsWith(UrlsBayragi, StringComparison.OrdinalIgnoreCase))
+            if (tirnakIcinde || !metin.AsSpan(i).StartsWith(UrlsBayragi, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
 
-            var de = i + UrlsBayragi.Length;
+            var konum = i + UrlsBayragi.Length;
             // A quoted value ends just after its closing quote; with no closing quote it runs to
             // the end of the text.
-            if (de < metin2.Length && metin2[de] == '"')
+            if (konum < metin.Length && metin[konum] == '"')
             {
-                var kapanansh = metin2.IndexOf('"', de + 1);
-                return (i, kapanansh < 0 ? metin2.Length : kapanansh + 1);
+                var kapanan = metin.IndexOf('"', konum + 1);
+                return (i, kapanan < 0 ? metin.Length : kapanan + 1);
             }
 
             // An unquoted value ends at the first whitespace, so `--urls=a;b --x` yields the span
             // `--urls=a;b`.
-            while (de < metin2.Length && !char.IsWhiteSpace(metin2[de]))
+            while (konum < metin.Length && !char.IsWhiteSpace(metin[konum]))
             {
-                de++;
+                konum++;
             }
 
-            return (i, de);
+            return (i, konum);
         }
 
         return (-1, -1);
