@@ -46,7 +46,7 @@ public static class Komut
         // buffer cannot block while we wait for it to exit.
         var cikti = p.StandardOutput.ReadToEndAsync();
         var hata = p.StandardError.ReadToEndAsync();
-        if (!p.WaitForExit((int)zamanAsimi.TotalMilliseconds))
+        if (!p.WaitForExit(zamanAsimi))
         {
             // The process may exit between the wait and the kill, so an exception here is ignored.
             try { p.Kill(entireProcessTree: true); } catch { /* ölmüş olabilir. */ }

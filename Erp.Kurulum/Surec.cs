@@ -301,7 +301,7 @@ public static class TarayiciSecici
         {
             var psi = new ProcessStartInfo(baslatma.Dosya, baslatma.Arguman)
             { UseShellExecute = baslatma.KabukKullan };
-            System.Diagnostics.Process.Start(psi)?.Dispose();
+            Process.Start(psi)?.Dispose();
             return aday?.Ad ?? "varsayılan";
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or IOException)
@@ -313,7 +313,7 @@ public static class TarayiciSecici
             try
             {
                 var psi = new ProcessStartInfo(adres) { UseShellExecute = true };
-                System.Diagnostics.Process.Start(psi)?.Dispose();
+                Process.Start(psi)?.Dispose();
                 return "varsayılan";
             }
             catch { return null; }

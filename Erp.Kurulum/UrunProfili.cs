@@ -124,7 +124,7 @@ public sealed record UrunProfili
         new[] { "appsettings.Production.json", "appsettings.Development.json" };
 
     public IReadOnlyList<string> BosOlmasiGerekenBaglantilar { get; init; }
-        = System.Array.Empty<string>();
+        = Array.Empty<string>();
 
     /// <summary>Paketin içeriği paketten çıkarılır çıkarılmaz denetlenir.</summary>
     public Func<PaketIcerigi, string?>? PaketDenetimi { get; init; }
@@ -145,7 +145,7 @@ public sealed record UrunProfili
     public Func<KurulumBaglami, string?>? DosyalarYazildi { get; init; }
 
     /// <summary>Özet ekranında gösterilen, sadece bu ürüne özel komut satırı seçenekleri.</summary>
-    public IReadOnlyList<EkSecenek> EkSecenekler { get; init; } = System.Array.Empty<EkSecenek>();
+    public IReadOnlyList<EkSecenek> EkSecenekler { get; init; } = Array.Empty<EkSecenek>();
 
     public Func<DinlemeBaglami, DinlemeKarari>? DinlemeKonagi { get; init; }
 

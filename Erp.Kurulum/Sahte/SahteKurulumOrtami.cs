@@ -46,17 +46,17 @@ public sealed class SahteKurulumOrtami(UrunProfili profil) : IDisposable
         Gorevler = Gorevler,
         AclSertlestir = _ => { },
         ProgramDataKoku = ProgramData,
-            ExeKlasoru = ExeKlasoru,
-            PaketAc = _ => PaketUret(),
-            YoneticiMi = () => Yonetici,
-            PortBos = p => PortBos(p),
-            SaglikBekle = (_, adres, surum) => Task.FromResult(Saglik(adres, surum)),
-            TarayiciAc = a => { Acilan.Add(a); return "Edge"; },
-            SurumOku = _ => null,
-            UygulamaKomutu = (exe, argv) => { UygulamaKomutlari.Add((exe, argv)); return new Komut.Sonuc(0, "", ""); },
-            Cikti = Cikti,
-            Girdi = Girdi is null ? null : new StringReader(Girdi),
-        };
+        ExeKlasoru = ExeKlasoru,
+        PaketAc = _ => PaketUret(),
+        YoneticiMi = () => Yonetici,
+        PortBos = p => PortBos(p),
+        SaglikBekle = (_, adres, surum) => Task.FromResult(Saglik(adres, surum)),
+        TarayiciAc = a => { Acilan.Add(a); return "Edge"; },
+        SurumOku = _ => null,
+        UygulamaKomutu = (exe, argv) => { UygulamaKomutlari.Add((exe, argv)); return new Komut.Sonuc(0, "", ""); },
+        Cikti = Cikti,
+        Girdi = Girdi is null ? null : new StringReader(Girdi),
+    };
 
     public Task<int> Calistir(params string[] args) => KurulumAraci.CalistirAsync(Profil, args, Ortam());
     public Task<int> Calistir(UrunProfili p, params string[] args) => KurulumAraci.CalistirAsync(p, args, Ortam());

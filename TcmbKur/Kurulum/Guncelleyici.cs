@@ -244,7 +244,7 @@ internal static class Komut
         // cannot block while the parent waits for exit.
         Task<string> cikti = surec.StandardOutput.ReadToEndAsync();
         Task<string> hata = surec.StandardError.ReadToEndAsync();
-        if (!surec.WaitForExit((int)zamanAsimi.TotalMilliseconds))
+        if (!surec.WaitForExit(zamanAsimi))
         {
             try
             {
@@ -271,5 +271,5 @@ internal static class Komut
         /// blank.
         /// </summary>
         public string Ozet => string.IsNullOrWhiteSpace(Hata) ? Cikti.Trim() : Hata.Trim();
-}
+    }
 }

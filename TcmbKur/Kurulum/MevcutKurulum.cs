@@ -145,7 +145,7 @@ public static partial class MevcutKurulum
             // The record is written to a side file first and then moved over the real one. Readers
             // therefore see either the old record or the complete new one, never a partial file.
             string gecici = KayitYolu + ".yeni";
-            File.WriteAllText(gecici, kayit.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }), System.Text.Encoding.UTF8);
+            File.WriteAllText(gecici, kayit.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), System.Text.Encoding.UTF8);
             // overwrite is true because a reinstall replaces the existing record.
             File.Move(gecici, KayitYolu, true);
             return null;

@@ -39,7 +39,7 @@ internal sealed class SistemSureci : TcmbKur.App.Setup.IProcessRunner
         var hata = process.StandardError.ReadToEndAsync();
         // After 30 seconds the whole process tree is killed and exit code -1 is returned with
         // empty output, so callers see a failure rather than hang.
-        if (!process.WaitForExit((int)ZamanAsimi.TotalMilliseconds))
+        if (!process.WaitForExit(ZamanAsimi))
         {
             // Kill can throw if the process exited between the timeout and this call; that race is
             // ignored.

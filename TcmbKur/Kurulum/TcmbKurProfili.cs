@@ -41,12 +41,12 @@ public static class TcmbKurProfili
     /// <summary>
     /// TCMB Kur kurulumunun ürün profilini oluşturur.
     /// </summary>
-    public static UrunProfili Olustur(TcmbKur.App.Setup.IProcessRunner? surec = null, Func<int, string[]>? agAdresleri = null)
+    public static UrunProfili Olustur(IProcessRunner? surec = null, Func<int, string[]>? agAdresleri = null)
     {
         // One firewall object is shared by the install, listen and uninstall hooks below, so all
         // of them use the same process runner.
-        var duvar = new TcmbKur.App.Setup.GuvenlikDuvari(surec ?? new SistemSureci());
-        agAdresleri ??= TcmbKur.App.Setup.AgAdresleri.Baglantilar;
+        var duvar = new GuvenlikDuvari(surec ?? new SistemSureci());
+        agAdresleri ??= AgAdresleri.Baglantilar;
 
         return new UrunProfili
         {
@@ -59,7 +59,7 @@ public static class TcmbKurProfili
             VarsayilanGorunenAd = VarsayilanGorunenAd,
             VarsayilanKlasor = VarsayilanKlasor,
             VarsayilanPort = VarsayilanPort,
-            VarsayilanKonak = Konak(TcmbKur.App.Setup.ErisimTuru.YalnizSunucu),
+            VarsayilanKonak = Konak(ErisimTuru.YalnizSunucu),
 
             Aciklama = "Logo ERP için TCMB kur servisi: günlük kurları indirir, Logo kur tablolarına yazar, e-posta ile raporlar",
             Baslik = "TCMB Kur — Logo ERP kur servisi kurulumu",
@@ -100,7 +100,7 @@ public static class TcmbKurProfili
                     DegerAdi = "ag|sunucu",
                     // Yeniden çalıştırmada açık seçim yokken önce mevcut kapsam korunur.
                     Aciklama = "Panele kim erişebilir (varsayılan: mevcut kurulumun kapsamı korunur;\nyoksa sunucu). ag = yerel ağdaki makineler de, sunucu = yalnız bu sunucu",
-                    Dogrula = deger => TcmbKur.App.Setup.ErisimKapsami.TurCoz(deger) is null
+                    Dogrula = deger => ErisimKapsami.TurCoz(deger) is null
                         ? "«ag» ya da «sunucu» bekleniyor."
                         : null,
                 },
@@ -148,7 +148,7 @@ public static class TcmbKurProfili
 
     /// <summary>Dinleme ayarlandıktan sonra duvar kuralını kurar; port değiştiyse
     /// önceki portun kuralını kaldırır.</summary>
-    public static KancaNotu DuvarUygula(TcmbKur.App.Setup.GuvenlikDuvari duvar, DinlemeSonucu sonuc)
+    public static KancaNotu DuvarUygula(GuvenlikDuvari duvar, DinlemeSonucu sonuc)
     {
         // An old port's rule is removed only when the port actually changed; its result is
         // ignored, so a missing old rule does not fail the install.
@@ -157,14 +157,14 @@ public static class TcmbKurProfili
 
         // Scope is re-derived from the final listen address rather than the earlier choice, so the
         // rule matches what was actually configured.
-        var kapsam = TcmbKur.App.Setup.ErisimKapsami.Coz(sonuc.DinlemeAdresi);
+        var kapsam = ErisimKapsami.Coz(sonuc.DinlemeAdresi);
         var (tamam, ozet) = duvar.Uygula(kapsam, sonuc.Port);
         return new KancaNotu(ozet, !tamam);
     }
 
     /// <summary>Eski servis kaydındaki portun duvar kuralını kaldırır; port
     /// çözülemezse <c>null</c>.</summary>
-    public static KancaNotu? DuvarKaldir(TcmbKur.App.Setup.GuvenlikDuvari duvar, KaldirmaBaglami kaldirma)
+    public static KancaNotu? DuvarKaldir(GuvenlikDuvari duvar, KaldirmaBaglami kaldirma)
     {
         // With no old binPath or no port in it, nothing is removed and no note is produced.
         if (Servis.PortCoz(kaldirma.EskiBin) is not { } port) return null;

@@ -19,7 +19,7 @@ public sealed class DefaultProcessRunner : IProcessRunner
 {
     public CommandResult Run(string fileName, string arguments)
     {
-        var bilgi = new System.Diagnostics.ProcessStartInfo(fileName, arguments)
+        var bilgi = new ProcessStartInfo(fileName, arguments)
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
